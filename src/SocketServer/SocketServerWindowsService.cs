@@ -35,8 +35,13 @@ namespace Jalvemex.Flash.SocketServer
 		/// <summary>
 		/// The main entry point for the process
 		/// </summary>
-		private static void Main() 
+		private static void Main(string[] args) 
 		{
+			if (args.Length > 0 && args[0] == "/console")
+			{
+				StartAsConsoleApp();
+				return;
+			}
             TraceWrapper.TraceInfo("Before creating service to run");
             System.ServiceProcess.ServiceBase[] ServicesToRun;
  
