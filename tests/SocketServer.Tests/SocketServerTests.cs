@@ -56,14 +56,10 @@ public class SocketServerTests
 		using (TcpClient first = Connect())
 		using (TcpClient second = Connect())
 		{
-			Send(first, "<policy-file-request/>\0");
-			Assert.Equal("<cross-domain-policy><allow-access-from domain=\"*\" to-ports=\"9999\" /></cross-domain-policy>", Receive(first));
-			Send(second, "héllo\0bye\0");
-			foreach (TcpClient client in new[] { first, second })
-			{
-				Assert.Equal("héllo", Receive(client));
-				Assert.Equal("bye", Receive(client));
-			}
+			Send(second, "<policy-file-request/>\0héllo\0");
+			Assert.Equal("<cross-domain-policy><allow-access-from domain=\"*\" to-ports=\"9999\" /></cross-domain-policy>", Receive(second));
+			Assert.Equal("héllo", Receive(second));
+			Assert.Equal("héllo", Receive(first));
 		}
 		service.StopService();
 		Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 9999));
