@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -93,14 +92,17 @@ namespace FlashServer
 		{
 			bool policyRequest = Encoding.UTF8.GetString(message, 0, message.Length - 1) == "<policy-file-request/>";
 			byte[] reply = policyRequest ? m_policy : message;
+			TcpClient[] clients;
 			lock (m_clients)
-				foreach (TcpClient client in policyRequest ? new List<TcpClient> { sender } : m_clients)
+				clients = policyRequest ? new TcpClient[] { sender } : m_clients.ToArray();
+			foreach (TcpClient client in clients)
+				lock (client)
 				{
 					try
 					{
 						client.GetStream().Write(reply, 0, reply.Length);
 					}
-					catch (IOException)
+					catch (Exception)
 					{
 					}
 				}

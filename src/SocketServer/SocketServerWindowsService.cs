@@ -116,7 +116,7 @@ namespace Jalvemex.Flash.SocketServer
 		{               
             TraceWrapper.TraceInfo("Before start listening");
 			if (m_newServer.StartListening() == -1 )
-				this.OnStop();       
+				this.Stop();       
             TraceWrapper.TraceInfo("After start listening");
 		}
 

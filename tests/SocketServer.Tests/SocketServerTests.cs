@@ -60,6 +60,13 @@ public class SocketServerTests
 			Assert.Equal("<cross-domain-policy><allow-access-from domain=\"*\" to-ports=\"9999\" /></cross-domain-policy>", Receive(second));
 			Assert.Equal("héllo", Receive(second));
 			Assert.Equal("héllo", Receive(first));
+			new Thread(() => { try { while (true) Send(second, new string('x', 100000) + "\0"); } catch (Exception) { } }).Start();
+			Thread.Sleep(2000);
+			using (TcpClient third = Connect())
+			{
+				Send(third, "<policy-file-request/>\0");
+				Assert.StartsWith("<cross-domain-policy>", Receive(third));
+			}
 		}
 		service.StopService();
 		Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 9999));
