@@ -135,7 +135,7 @@ namespace Jalvemex.Flash.SocketServer
             }
             catch (Exception e)
             {
-                System.Console.WriteLine (e.ToString ()); ;
+                System.Console.WriteLine (e.ToString ());
             }
         }
 
