@@ -126,8 +126,8 @@ namespace Jalvemex.Flash.SocketServer
 		{
             try
             {                               
-                Thread m_spawnerStartThread = new System.Threading.Thread (new System.Threading.ThreadStart (OnSpawnerStartConsoleApp));
-                m_spawnerStartThread.Start();
+                Thread spawnerStartThread = new System.Threading.Thread (new System.Threading.ThreadStart (OnSpawnerStartConsoleApp));
+                spawnerStartThread.Start();
 
                 System.Console.WriteLine("Ready");
 
@@ -143,8 +143,8 @@ namespace Jalvemex.Flash.SocketServer
         //------------------------------------------------------
 		public static void OnSpawnerStartConsoleApp ()
 		{
-            FlashServer.SocketServer m_newServer = new FlashServer.SocketServer();
-            m_newServer.StartListening();
+            FlashServer.SocketServer newServer = new FlashServer.SocketServer();
+            newServer.StartListening();
 		}
 	}
 }
